@@ -12,7 +12,7 @@ using UnityEngine;
 using WELVOTO.Remakes;
 
 namespace WELVOTO.DoorTools {
-static class Steel {
+static class Codes {
  /// <summary>
  /// ATTACK and APPLY share a value. Requests and state travel on separate channels, so the two
  /// never reach the same handler.
@@ -80,10 +80,10 @@ public sealed class Plugin : BaseUnityPlugin {
   // A new map seed means a new round, so door states, cooldowns and the query timer reset.
   if (seed != round.randomMapSeed) { seed = round.randomMapSeed; States.Clear(); cooldown.Clear(); query = 0; }
   // Outside the ship phase, clients ask the host for every known door state every 5 seconds.
-  if (!Bus.Server && !round.inShipPhase && Time.unscaledTime >= query) { query = Time.unscaledTime + 5; Bus.Ask(new Packet { Op = Steel.QUERY }); }
+  if (!Bus.Server && !round.inShipPhase && Time.unscaledTime >= query) { query = Time.unscaledTime + 5; Bus.Ask(new Packet { Op = Codes.QUERY }); }
  }
  void Request(ulong sender, Packet p) {
-  if (p.Op == Steel.QUERY) {
+  if (p.Op == Codes.QUERY) {
    foreach (Packet state in States.Values) {
     Packet publish = state; DoorLock d = Resolve(publish);
     // The lock state comes from the host's door as it is now, not from the stored packet. Doors
@@ -94,55 +94,55 @@ public sealed class Plugin : BaseUnityPlugin {
   }
   PlayerControllerB player = Wire.Player(sender);
   DoorLock door = Resolve(p);
-  if(p.Op==Steel.LOCK||p.Op==Steel.UNLOCK){Logger.LogInfo("Key server request op="+p.Op+" playerFound="+(player!=null)+" doorFound="+(door!=null));}
+  if(p.Op==Codes.LOCK||p.Op==Codes.UNLOCK){Logger.LogInfo("Key server request op="+p.Op+" playerFound="+(player!=null)+" doorFound="+(door!=null));}
   if (player == null || door == null || !door.IsSpawned || Vector3.Distance(player.gameplayCamera.transform.position, door.transform.position) > 5) return;
   GrabbableObject held = player.currentlyHeldObjectServer;
   if (held == null) return;
   // Each sender gets two cooldown slots: the odd key is for lock and unlock (0.35 s), the even key
   // is for attacks (0.12 s). The time is stored only when a request is accepted.
-  ulong limitKey = sender * 2 + (p.Op == Steel.LOCK || p.Op == Steel.UNLOCK ? 1UL : 0UL); float time;
-  if (cooldown.TryGetValue(limitKey, out time) && Time.unscaledTime - time < (p.Op == Steel.LOCK || p.Op == Steel.UNLOCK ? 0.35f : 0.12f)) return;
+  ulong limitKey = sender * 2 + (p.Op == Codes.LOCK || p.Op == Codes.UNLOCK ? 1UL : 0UL); float time;
+  if (cooldown.TryGetValue(limitKey, out time) && Time.unscaledTime - time < (p.Op == Codes.LOCK || p.Op == Codes.UNLOCK ? 0.35f : 0.12f)) return;
   RaycastHit hit;
   // The host repeats the aim check with its own ray, a little longer than the client's. The
   // request is dropped unless the ray hits the same door. Attack rays also hit trigger colliders.
-  if (!Physics.Raycast(new Ray(player.gameplayCamera.transform.position, player.gameplayCamera.transform.forward), out hit, 3.5f, Steel.MASK,p.Op==Steel.ATTACK?QueryTriggerInteraction.Collide:QueryTriggerInteraction.UseGlobal) || FindDoor(hit.collider) != door) {
-   if (p.Op != Steel.ATTACK) Logger.LogWarning("Key request rejected: server ray target differs"); return;
+  if (!Physics.Raycast(new Ray(player.gameplayCamera.transform.position, player.gameplayCamera.transform.forward), out hit, 3.5f, Codes.MASK,p.Op==Codes.ATTACK?QueryTriggerInteraction.Collide:QueryTriggerInteraction.UseGlobal) || FindDoor(hit.collider) != door) {
+   if (p.Op != Codes.ATTACK) Logger.LogWarning("Key request rejected: server ray target differs"); return;
   }
   if (Broken(door)) return;
-  if (p.Op == Steel.ATTACK && WeaponAdapters.Force(held) > 0) {
+  if (p.Op == Codes.ATTACK && WeaponAdapters.Force(held) > 0) {
    cooldown[limitKey] = Time.unscaledTime;
    // A door with no stored state starts at the configured Health.
    Packet state; int health = States.TryGetValue(door, out state) ? state.Value : Health.Value;
    health = DoorDamage.Remaining(health, WeaponAdapters.Force(held), Damage.Value);
    // Sent to every player, the host included. Scalar carries the current lock state, so a hit
    // never changes it.
-   Bus.Publish(new Packet { Op = Steel.APPLY, Id = p.Id, Actor = p.Actor, Value = health, Scalar = door.isLocked ? 1 : 0 });
+   Bus.Publish(new Packet { Op = Codes.APPLY, Id = p.Id, Actor = p.Actor, Value = health, Scalar = door.isLocked ? 1 : 0 });
    return;
   }
   // Locking needs a held key, a closed and unlocked door, and no lock picking in progress. Only
   // the sender gets the tip and the consume order.
-  if (p.Op == Steel.LOCK && held is KeyItem && !door.isLocked && !Opened(door)&&!door.isPickingLock) {
+  if (p.Op == Codes.LOCK && held is KeyItem && !door.isLocked && !Opened(door)&&!door.isPickingLock) {
    cooldown[limitKey] = Time.unscaledTime; Packet state; int health = States.TryGetValue(door, out state) ? state.Value : Health.Value;
-   Bus.Publish(new Packet { Op = Steel.APPLY, Id = p.Id, Actor = p.Actor, Value = health, Scalar = 1 });
+   Bus.Publish(new Packet { Op = Codes.APPLY, Id = p.Id, Actor = p.Actor, Value = health, Scalar = 1 });
    Logger.LogInfo("Key LOCK accepted: door="+door.NetworkObjectId+":"+door.NetworkBehaviourId+" locked="+door.isLocked);
-   Bus.Reply(sender, new Packet { Op = Steel.RESULT, Value = 1 });
-   Bus.Reply(sender, new Packet { Op = Steel.CONSUME, Id = held.NetworkObjectId, Actor = sender });
-  } else if (p.Op == Steel.UNLOCK && held is KeyItem && door.isLocked&&!door.isPickingLock) {
+   Bus.Reply(sender, new Packet { Op = Codes.RESULT, Value = 1 });
+   Bus.Reply(sender, new Packet { Op = Codes.CONSUME, Id = held.NetworkObjectId, Actor = sender });
+  } else if (p.Op == Codes.UNLOCK && held is KeyItem && door.isLocked&&!door.isPickingLock) {
    cooldown[limitKey] = Time.unscaledTime; Packet state; int health = States.TryGetValue(door, out state) ? state.Value : Health.Value;
-   Bus.Publish(new Packet { Op = Steel.APPLY, Id = p.Id, Actor = p.Actor, Value = health, Scalar = 0 });
+   Bus.Publish(new Packet { Op = Codes.APPLY, Id = p.Id, Actor = p.Actor, Value = health, Scalar = 0 });
    Logger.LogInfo("Key UNLOCK accepted: door="+door.NetworkObjectId+":"+door.NetworkBehaviourId);
-   Bus.Reply(sender, new Packet { Op = Steel.CONSUME, Id = held.NetworkObjectId, Actor = sender });
+   Bus.Reply(sender, new Packet { Op = Codes.CONSUME, Id = held.NetworkObjectId, Actor = sender });
   }
  }
  static void Apply(Packet p) {
-  if (p.Op == Steel.CONSUME) {
+  if (p.Op == Codes.CONSUME) {
    PlayerControllerB player = StartOfRound.Instance == null ? null : StartOfRound.Instance.localPlayerController;
    // Only the player named in the order despawns the key, and only while still holding that exact
    // key object.
    if (player != null && player.actualClientId == p.Actor && player.currentlyHeldObjectServer is KeyItem && player.currentlyHeldObjectServer.NetworkObjectId == p.Id){Instance.Logger.LogInfo("Confirmed key action: consume key="+p.Id);player.DespawnHeldObject();}
    return;
   }
-  if(p.Op == Steel.RESULT){KeyInput.Notify("门已上锁");return;}
+  if(p.Op == Codes.RESULT){KeyInput.Notify("门已上锁");return;}
   DoorLock door = Resolve(p);if(door==null)return;
   // This is read before States is overwritten, since Broken consults States. A door that is
   // already broken is only unlocked again, not opened again.
@@ -153,7 +153,7 @@ public sealed class Plugin : BaseUnityPlugin {
    if(!wasBroken)Break(door);else RestoreUnlocked(door);
    if (door.twinDoor != null) {
     // A broken door takes its twin with it, and the twin is stored at zero health too.
-    DoorLock twin = door.twinDoor; bool twinBroken=Broken(twin); States[twin] = new Packet { Op = Steel.APPLY, Id = twin.NetworkObjectId, Actor = twin.NetworkBehaviourId, Value = 0 };
+    DoorLock twin = door.twinDoor; bool twinBroken=Broken(twin); States[twin] = new Packet { Op = Codes.APPLY, Id = twin.NetworkObjectId, Actor = twin.NetworkBehaviourId, Value = 0 };
     if(!twinBroken)Break(twin);else RestoreUnlocked(twin);
    }
   } else if (p.Scalar > 0 && !door.isLocked)door.LockDoor(30);
@@ -191,7 +191,7 @@ public sealed class Plugin : BaseUnityPlugin {
   // Runs only for the local owner, and only once the bus is attached.
   if (p == null || !p.IsOwner || Bus == null || !Bus.Ready) return;
   RaycastHit hit;
-  if (!Physics.Raycast(p.gameplayCamera.transform.position, p.gameplayCamera.transform.forward, out hit, 3.2f, Steel.MASK, QueryTriggerInteraction.Collide))return;
+  if (!Physics.Raycast(p.gameplayCamera.transform.position, p.gameplayCamera.transform.forward, out hit, 3.2f, Codes.MASK, QueryTriggerInteraction.Collide))return;
   DoorLock door = FindDoor(hit.collider);
   if (door != null && door.IsSpawned) Bus.Ask(new Packet { Op = action, Id = door.NetworkObjectId, Actor = door.NetworkBehaviourId });
  }
@@ -199,7 +199,7 @@ public sealed class Plugin : BaseUnityPlugin {
 
 [HarmonyPatch(typeof(Shovel), "HitShovel")]
 static class ShovelHit {
- static void Postfix(Shovel __instance, bool cancel) { if (!cancel && __instance.IsOwner) Plugin.Action(__instance.playerHeldBy, Steel.ATTACK); }
+ static void Postfix(Shovel __instance, bool cancel) { if (!cancel && __instance.IsOwner) Plugin.Action(__instance.playerHeldBy, Codes.ATTACK); }
 }
 
 [HarmonyPatch(typeof(GrabbableObject), "UseItemOnClient")]
@@ -225,7 +225,7 @@ static class KeyInput {
   if (!down) return;PlayerControllerB player=key.playerHeldBy;
   if (player == null || !key.IsOwner || player.currentlyHeldObjectServer != key) return;
   if(!Gate.Accept(key.GetInstanceID(),down,Time.unscaledTime))return;
-  RaycastHit hit;if(!Physics.Raycast(player.gameplayCamera.transform.position,player.gameplayCamera.transform.forward,out hit,3,Steel.MASK))
+  RaycastHit hit;if(!Physics.Raycast(player.gameplayCamera.transform.position,player.gameplayCamera.transform.forward,out hit,3,Codes.MASK))
   {Plugin.KeyLog("Key use: no native ray hit");return;}
   DoorLock door=Plugin.FindDoor(hit.collider);
   Plugin.KeyLog("Key use: collider="+hit.collider.name+" door="+(door==null?"none":door.name)+" locked="+(door!=null&&door.isLocked)+" opened="+(door!=null&&Plugin.Opened(door))+" itemType="+key.GetType().FullName);
@@ -236,7 +236,7 @@ static class KeyInput {
   if(!door.isLocked&&Plugin.Opened(door)){Notify("请先关门再上锁");return;}
   if(Plugin.Bus==null||!Plugin.Bus.Ready||!door.IsSpawned){Plugin.KeyLog("Key use rejected: network or door not ready");Notify("门尚未准备好，请稍后再试");return;}
   Plugin.KeyLog("Key request: "+(door.isLocked?"UNLOCK":"LOCK")+" door="+door.NetworkObjectId+":"+door.NetworkBehaviourId);
-  Plugin.AskKey(door,door.isLocked?Steel.UNLOCK:Steel.LOCK);
+  Plugin.AskKey(door,door.isLocked?Codes.UNLOCK:Codes.LOCK);
  }
 }
 
