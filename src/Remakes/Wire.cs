@@ -31,7 +31,7 @@ internal sealed class Wire {
  /// Requests are handled only on the server, and only when exactly 64 bytes remain. Send's field
  /// writes plus its three padding ints must keep that total.
  /// </summary>
- void OnRequest(ulong sender, FastBufferReader reader) { if (Server && reader.Length - reader.Position == 64) { Packet p = Read(reader); request(sender, p); } }
+ void OnRequest(ulong sender, FastBufferReader reader) { if (Server && reader.Length - reader.Position == 64) request(sender, Read(reader)); }
  /// <summary>
  /// State is accepted only from the server and never on the server itself. The server applies its
  /// own packets directly through Publish and Reply.
@@ -49,9 +49,9 @@ internal sealed class Wire {
  /// <summary>
  /// ReliableSequenced keeps the packets to each client in the order they were sent.
  /// </summary>
- void Send(string channel, ulong target, Packet p) { using (FastBufferWriter writer = new FastBufferWriter(64, Allocator.Temp)) { writer.WriteValueSafe(p.Op); writer.WriteValueSafe(p.Value); writer.WriteValueSafe(p.Id); writer.WriteValueSafe(p.Actor); writer.WriteValueSafe(p.Scalar); writer.WriteValueSafe(p.Position.x); writer.WriteValueSafe(p.Position.y); writer.WriteValueSafe(p.Position.z); writer.WriteValueSafe(p.Direction.x); writer.WriteValueSafe(p.Direction.y); writer.WriteValueSafe(p.Direction.z); SendPadding(ref p, writer); attached.CustomMessagingManager.SendNamedMessage(channel, target, writer, NetworkDelivery.ReliableSequenced); } }
- static void SendPadding(ref Packet p, FastBufferWriter w) {
-  int pad=0;w.WriteValueSafe(pad);pad=0;w.WriteValueSafe(pad);pad=0;w.WriteValueSafe(pad);
+ void Send(string channel, ulong target, Packet p) { using (FastBufferWriter writer = new FastBufferWriter(64, Allocator.Temp)) { writer.WriteValueSafe(p.Op); writer.WriteValueSafe(p.Value); writer.WriteValueSafe(p.Id); writer.WriteValueSafe(p.Actor); writer.WriteValueSafe(p.Scalar); writer.WriteValueSafe(p.Position.x); writer.WriteValueSafe(p.Position.y); writer.WriteValueSafe(p.Position.z); writer.WriteValueSafe(p.Direction.x); writer.WriteValueSafe(p.Direction.y); writer.WriteValueSafe(p.Direction.z); SendPadding(writer); attached.CustomMessagingManager.SendNamedMessage(channel, target, writer, NetworkDelivery.ReliableSequenced); } }
+ static void SendPadding(FastBufferWriter w) {
+  w.WriteValueSafe(0);w.WriteValueSafe(0);w.WriteValueSafe(0);
  }
  /// <summary>
  /// The field order here must match Send exactly.
